@@ -51,8 +51,8 @@ public sealed class Installer : IDisposable
             return loadedManifest;
         // The builder forces the HTTPS scheme, and Port -1 drops any explicit port so the scheme's
         // default port is used. The manifest is therefore never fetched over plain HTTP, whatever
-        // the literal says.
-        UriBuilder manifestUri = new("http://downloads.example/UnsecuredContent/QUAVILIA/manifest.json") { Scheme = Uri.UriSchemeHttps, Port = -1 };
+        // DownloadRoot says.
+        UriBuilder manifestUri = new(TrustedSite.DownloadRoot + "manifest.json") { Scheme = Uri.UriSchemeHttps, Port = -1 };
         using HttpResponseMessage response = await GetAsync(manifestUri.Uri, cancellation, requireHttps: true);
         // This is a quick rejection when the server declares a size over 1 MiB. A missing or false
         // Content-Length is caught by the streamed check below.
