@@ -14,8 +14,6 @@ public sealed class GamesSite(string folder) : HttpMessageHandler
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellation)
     {
         Uri uri = request.RequestUri!;
-        if (!uri.Host.Equals("games.example", StringComparison.OrdinalIgnoreCase))
-            return new HttpResponseMessage(HttpStatusCode.NotFound);
         if (request.Method == HttpMethod.Get)
         {
             string file = Path.Combine(folder, Uri.UnescapeDataString(uri.AbsolutePath).TrimStart('/'));
