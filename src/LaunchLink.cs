@@ -64,7 +64,7 @@ public sealed record LaunchLink(string Version, string Ticket, Uri PlaceLauncher
 
         // Query is rebuilt from only the checked placeId and ticket, and the port is reset to the
         // scheme default.
-        var builder = new UriBuilder(PlaceLauncher) { Scheme = Uri.UriSchemeHttp, Port = -1, Query = $"request=RequestGame&placeId={placeId}&guestTicket={ticket}" };
+        var builder = new UriBuilder(PlaceLauncher) { Port = -1, Query = $"request=RequestGame&placeId={placeId}&guestTicket={ticket}" };
         return this with { Ticket = ticket, PlaceLauncher = builder.Uri };
     }
 

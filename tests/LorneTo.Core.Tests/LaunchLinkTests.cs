@@ -48,12 +48,15 @@ public sealed class LaunchLinkTests : SiteTests
         Assert.Throws<InvalidDataException>(() => (link with { PlaceLauncher = new Uri("http://other.example/") }).CreateStartInfo(executable));
     }
 
-    [Fact]
-    public async Task PrepareGuestAsyncSwapsAGuestLinkForTheServersTicket()
+    [Theory]
+    [InlineData("http")]
+    [InlineData("https")]
+    public async Task PrepareGuestAsyncSwapsAGuestLinkForTheServersTicket(string scheme)
     {
-        LaunchLink link = await LaunchLink.Parse(GuestLink).PrepareGuestAsync(CancellationToken.None, new GamesSite(Site));
+        LaunchLink link = await LaunchLink.Parse(GuestLink.Replace("http:", scheme + ":")).PrepareGuestAsync(CancellationToken.None, new GamesSite(Site));
 
         Assert.Matches("^GUEST_[0-9A-F]{64}$", link.Ticket);
+        Assert.Equal(scheme, link.PlaceLauncher.Scheme);
         Assert.Equal("?request=RequestGame&placeId=1818&guestTicket=" + link.Ticket, link.PlaceLauncher.Query);
     }
 
