@@ -38,7 +38,6 @@ public sealed record LaunchLink(string Version, string Ticket, Uri PlaceLauncher
         var parts = PlaceLauncher.Query.TrimStart('?').Split('&')
             .Select(x => x.Split('=', 2))
             .Where(x => x.Length == 2)
-            .ToArray()
             .Where(x => x[0].Equals("placeId", StringComparison.OrdinalIgnoreCase))
             .ToArray();
         if (parts.Length != 1 || !long.TryParse(parts[0][1], out var placeId) || placeId <= 0)
